@@ -176,8 +176,8 @@ public static class LayoutCodec
             case JsonValue v when v.GetValueKind() is JsonValueKind.True or JsonValueKind.False:
                 return ConfigValue.Of(v.GetValueKind() == JsonValueKind.True);
             case JsonValue v when v.GetValueKind() == JsonValueKind.Number:
-                // A number outside the double range fails TryGetValue, and the entry is skipped.
-                return v.TryGetValue<double>(out var d) ? ConfigValue.Of(d) : null;
+                // A number outside the double range reads as infinity, and the entry is skipped.
+                return v.TryGetValue<double>(out var d) && double.IsFinite(d) ? ConfigValue.Of(d) : null;
             case JsonValue v when v.GetValueKind() == JsonValueKind.String:
                 return ConfigValue.Of(v.GetValue<string>());
             // A mixed array is skipped whole. An empty array passes All and becomes an empty list.
@@ -208,10 +208,6 @@ public static class LayoutCodec
         {
             ["config"] = new JsonObject(w.Config.OrderBy(kv => kv.Key, StringComparer.Ordinal)
                 .Select(kv => KeyValuePair.Create(kv.Key, EncodeConfigValue(kv.Value)))),
-            ["frame"] = new JsonObject
-            {
-                ["h"] = w.Frame.H, ["w"] = w.Frame.W, ["x"] = w.Frame.X, ["y"] = w.Frame.Y,
-            },
             ["displayFrames"] = new JsonObject(w.DisplayFrames
                 .Where(kv => kv.Value.IsFinite)
                 .OrderBy(kv => kv.Key, StringComparer.Ordinal)
@@ -219,6 +215,10 @@ public static class LayoutCodec
                 {
                     ["h"] = kv.Value.H, ["w"] = kv.Value.W, ["x"] = kv.Value.X, ["y"] = kv.Value.Y,
                 }))),
+            ["frame"] = new JsonObject
+            {
+                ["h"] = w.Frame.H, ["w"] = w.Frame.W, ["x"] = w.Frame.X, ["y"] = w.Frame.Y,
+            },
             ["hidden"] = w.Hidden,
             ["id"] = w.Id.ToString().ToUpperInvariant(),
             ["kind"] = w.Kind.RawValue(),
@@ -329,11 +329,11 @@ public static class LayoutCodec
             : d;
 
     /// <summary>
-    /// A numeric string like "12" gives the default, as does a number TryGetValue cannot fit into a
-    /// double.
+    /// A numeric string like "12" gives the default, as does a number too large for a double
+    /// (which reads as infinity).
     /// </summary>
     private static double Num(JsonNode? n, double d) =>
-        n is JsonValue v && v.GetValueKind() == JsonValueKind.Number && v.TryGetValue<double>(out var x) ? x : d;
+        n is JsonValue v && v.GetValueKind() == JsonValueKind.Number && v.TryGetValue<double>(out var x) && double.IsFinite(x) ? x : d;
 
     /// <summary>
     /// Guid.TryParse accepts several textual formats, while Encode always writes the uppercase
