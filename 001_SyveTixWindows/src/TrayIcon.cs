@@ -34,7 +34,7 @@ public sealed class TrayIcon : IDisposable
         {
             if (e.Button == WinForms.MouseButtons.Left)
             {
-                StudioWindow.Show();
+                StudioWindow.Show(null);
             }
         };
         // Building once up front means the strip has items even before its first Opening.
@@ -77,7 +77,7 @@ public sealed class TrayIcon : IDisposable
             m.Items.Add(profiles);
         }
         m.Items.Add(new WinForms.ToolStripSeparator());
-        Add(m, "Open Studio", () => StudioWindow.Show());
+        Add(m, "Open Studio", () => StudioWindow.Show(null));
         // This explicit Shutdown is the only path that ends the app, and it raises Exit, which
         // saves and may restore icons.
         Add(m, "Quit SyveTix", () => Application.Current.Shutdown());

@@ -276,7 +276,7 @@ public sealed class AppState : INotifyPropertyChanged
         string desk = Paths.Desktop;
         yield return new WidgetItem { Kind = WidgetKind.Clock, Frame = new Rect(right, area.Top + m, 260, 130) };
         yield return new WidgetItem { Kind = WidgetKind.Calendar, Frame = new Rect(right, area.Top + m + 150, 260, 230) };
-        yield return new WidgetItem { Kind = WidgetKind.Media, Frame = new Rect(area.Right - m - 320, area.Bottom - m - 140, 320, 140) };
+        yield return new WidgetItem { Kind = WidgetKind.NowPlaying, Frame = new Rect(area.Right - m - 320, area.Bottom - m - 140, 320, 140) };
         yield return new WidgetItem
         {
             Kind = WidgetKind.Zone,

@@ -236,7 +236,7 @@ public sealed class WidgetWindow : Window
         _card.BorderThickness = new Thickness(theme.Border && (material.Material.Length > 0 ? material.Material : theme.Material) != "clear" ? 1 : 0);
         _card.BorderBrush = Ui.Brush(Ui.IsDark(theme) ? "#FFFFFF" : "#000000", 0.12);
         // These kinds draw edge to edge, so they get no padding.
-        _card.Padding = new Thickness((Model.Kind is WidgetKind.Media or WidgetKind.Note or WidgetKind.Zone) ? 0 : theme.Padding);
+        _card.Padding = new Thickness((Model.Kind is WidgetKind.NowPlaying or WidgetKind.Notes or WidgetKind.Zone) ? 0 : theme.Padding);
         _card.ClipToBounds = true; // artwork background is cropped to the macOS-style rounded card
         _card.Effect = theme.Shadow ? new DropShadowEffect { BlurRadius = 18, ShadowDepth = 3, Opacity = 0.28 } : null;
         Opacity = theme.Opacity;

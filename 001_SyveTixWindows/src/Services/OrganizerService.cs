@@ -144,20 +144,20 @@ public sealed class OrganizerService
     public static readonly IReadOnlyList<OrganizerRule> Templates =
     [
         new() { Name = "Screenshots off the Desktop", Enabled = false,
-                SourcePath = "~/Desktop", Match = new(new[] { FileKind.Screenshot }, "", ""),
+                SourcePath = "~/Desktop", Match = new(new[] { FileKind.Screenshots }, "", ""),
                 DestinationPath = "~/Pictures/Screenshots" },
         new() { Name = "Installers out of Downloads", Enabled = false,
-                SourcePath = "~/Downloads", Match = new(new[] { FileKind.Installer }, "", ""),
+                SourcePath = "~/Downloads", Match = new(new[] { FileKind.Installers }, "", ""),
                 DestinationPath = "~/Downloads/Installers" },
         new() { Name = "Downloaded images", Enabled = false,
-                SourcePath = "~/Downloads", Match = new(new[] { FileKind.Image }, "", ""),
+                SourcePath = "~/Downloads", Match = new(new[] { FileKind.Images }, "", ""),
                 DestinationPath = "~/Pictures/Downloads" },
         new() { Name = "Downloaded documents", Enabled = false,
                 SourcePath = "~/Downloads",
-                Match = new(new[] { FileKind.Document, FileKind.Sheet, FileKind.Deck, FileKind.Pdf }, "", ""),
+                Match = new(new[] { FileKind.Documents, FileKind.Spreadsheets, FileKind.Presentations, FileKind.Pdfs }, "", ""),
                 DestinationPath = "~/Documents/Downloads" },
         new() { Name = "Archives", Enabled = false,
-                SourcePath = "~/Downloads", Match = new(new[] { FileKind.Archive }, "", ""),
+                SourcePath = "~/Downloads", Match = new(new[] { FileKind.Archives }, "", ""),
                 DestinationPath = "~/Downloads/Archives" },
     ];
 }

@@ -164,12 +164,12 @@ public sealed class SystemMonitor
         if (changed) Updated?.Invoke();
     }
 
-    public static string Bytes(double b, bool rate = false)
+    public static string Bytes(double b, bool speed = false)
     {
         string[] u = ["B", "KB", "MB", "GB", "TB"];
         int i = 0;
         // Divides until under 1024 or at TB. For example, 1536 becomes "1.5 KB".
         for (; b >= 1024 && i < u.Length - 1; b /= 1024, i++) { }
-        return $"{b:0.#} {u[i]}{(rate ? "/s" : "")}";
+        return $"{b:0.#} {u[i]}{(speed ? "/s" : "")}";
     }
 }

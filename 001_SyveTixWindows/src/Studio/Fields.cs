@@ -35,19 +35,19 @@ public static class Fields
         ],
         WidgetKind.Calendar => [new("mondayFirst", "Week starts on Monday", FieldType.Bool)],
         WidgetKind.SystemStats => [new("style", "Style", FieldType.Choice, [("rings", "Rings"), ("network", "Network")])],
-        WidgetKind.Battery => [new("history", "Show history graph", FieldType.Bool, null, Default: 1)],
+        WidgetKind.Network => [new("history", "Show history graph", FieldType.Bool, null, Default: 1)],
         WidgetKind.Weather =>
         [
             new("city", "City", FieldType.Text, null, 0, 1000, 0, "Sent to Open-Meteo to look up the forecast."),
             new("fahrenheit", "Fahrenheit", FieldType.Bool),
         ],
-        WidgetKind.Note =>
+        WidgetKind.Notes =>
         [
             new("title", "Title", FieldType.Text),
             new("fontSize", "Text size", FieldType.Slider, null, 10, 30, 14),
         ],
-        WidgetKind.Checklist => [new("title", "Title", FieldType.Text)],
-        WidgetKind.QuickLaunch =>
+        WidgetKind.Todo => [new("title", "Title", FieldType.Text)],
+        WidgetKind.Launcher =>
         [
             new("apps", "Apps (one path per line, .exe or .lnk)", FieldType.Lines, null, 0, 1000, 0,
                 "Tip: drag apps or shortcuts onto the widget."),
@@ -73,19 +73,19 @@ public static class Fields
             new("interval", "Run every (seconds, 0 = manually)", FieldType.Number, null, 0, 86400, 60),
             new("display", "Display", FieldType.Choice, [("text", "Text"), ("mono", "Monospaced"), ("big", "Big number")]),
         ],
-        WidgetKind.Pomodoro =>
+        WidgetKind.Timer =>
         [
             new("title", "Label", FieldType.Text),
             new("minutes", "Length (minutes)", FieldType.Number, null, 1, 600, 25),
         ],
-        WidgetKind.Photos =>
+        WidgetKind.Photo =>
         [
             new("folder", "Folder", FieldType.Folder),
             new("interval", "Change every (seconds)", FieldType.Number, null, 5, 86400, 60),
             new("shuffle", "Shuffle", FieldType.Bool, null, Default: 1),
             new("fit", "Fit whole photo", FieldType.Bool),
         ],
-        WidgetKind.Text =>
+        WidgetKind.Label =>
         [
             new("text", "Text", FieldType.Text),
             new("size", "Size", FieldType.Slider, null, 10, 160, 40),
@@ -94,7 +94,7 @@ public static class Fields
             new("align", "Alignment", FieldType.Choice, [("center", "Center"), ("left", "Left"), ("right", "Right")]),
             new("colorHex", "Color (#RRGGBB, empty for theme)", FieldType.Text),
         ],
-        WidgetKind.Folder =>
+        WidgetKind.Zone =>
         [
             new("title", "Title", FieldType.Text),
             new("accentHex", "Color (#RRGGBB)", FieldType.Text),

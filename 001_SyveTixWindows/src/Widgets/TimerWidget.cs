@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Windows;
 using System.Windows.Controls;
 using Grid = System.Windows.Controls.Grid;
 using SyveTix.Core;

@@ -10,7 +10,6 @@ using SyveTix.Core;
 using SyveTix.Windows.App;
 using SyveTix.Windows.Desktop;
 using SyveTix.Windows.Services;
-using static SyveTix.Core.ConfigExtensions;
 
 namespace SyveTix.Windows.Widgets;
 
@@ -42,7 +41,7 @@ public sealed class StatsWidget(WidgetModel m) : WidgetBase(m)
         var s = SystemMonitor.Shared.Current;
         // The floor of 1 avoids dividing by zero while the memory total is still 0.
         var memFrac = s.MemUsed / Math.Max(s.MemTotal, 1d);
-        if (Str(Model.Config, "style", "rings") == "network")
+        if (Model.Config.Str("style", "rings") == "network")
         {
             var net = new StackPanel();
             net.Children.Add(Ui.Title("Network", Theme));
@@ -156,7 +155,7 @@ public sealed class NetworkWidget(WidgetModel m) : WidgetBase(m)
         Grid.SetRow(speeds, 1);
         g.Children.Add(speeds);
 
-        if (Bool(Model.Config, "history", true))
+        if (Model.Config.Bool("history", true))
         {
             // Both lines share one scale so their heights compare. The 64 KiB floor keeps idle
             // traffic from filling the chart: at a 16 KiB/s peak the lines reach a quarter of the
@@ -279,14 +278,14 @@ public sealed class WeatherWidget : WidgetBase
         // Off-screen refreshes are skipped only once data exists, so the first load always goes
         // through.
         if (!Model.IsVisibleOnScreen && _data is not null) return;
-        var city = Str(Model.Config, "city", "London");
+        var city = Model.Config.Str("city", "London");
         try
         {
             _data = await WeatherService.Get(AppState.Current.Net, city,
-                Bool(Model.Config, "fahrenheit", !System.Globalization.RegionInfo.CurrentRegion.IsMetric));
+                Model.Config.Bool("fahrenheit", !System.Globalization.RegionInfo.CurrentRegion.IsMetric));
             _error = null;
         }
-        catch (NetClient.NetException e) when (e.Failure == NetClient.Failure.Denied)
+        catch (NetClient.NetException e) when (e.Failure == NetClient.Failure.Disabled)
         {
             _error = "Internet access is off in Privacy settings";
         }
@@ -304,7 +303,7 @@ public sealed class WeatherWidget : WidgetBase
     {
         if (_data is not { } d)
         {
-            Content = Ui.Text(_error ?? "Loading…", 12, Fg: Secondary).Also(t => t.TextWrapping = TextWrapping.Wrap);
+            Content = Ui.Text(_error ?? "Loading…", 12, foreground: Secondary).Also(t => t.TextWrapping = TextWrapping.Wrap);
             return;
         }
         var panel = new StackPanel();
@@ -313,7 +312,7 @@ public sealed class WeatherWidget : WidgetBase
         var right = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         right.Children.Add(Ui.Text(WeatherCodes.Emoji(d.Code, d.IsDay), 26));
         right.Children.Add(Ui.Text(WeatherCodes.Describe(d.Code), 11, FontWeights.Medium));
-        if (d.Days.Count > 0) right.Children.Add(Ui.Text($"H:{d.Days[0].Hi:0}°  L:{d.Days[0].Lo:0}°", 10, Fg: Secondary));
+        if (d.Days.Count > 0) right.Children.Add(Ui.Text($"H:{d.Days[0].Hi:0}°  L:{d.Days[0].Lo:0}°", 10, foreground: Secondary));
         DockPanel.SetDock(right, Dock.Right);
         top.Children.Add(right);
         var place = new StackPanel();
@@ -359,13 +358,13 @@ public sealed class NotesWidget(WidgetModel m) : WidgetBase(m)
         // straight back to the config.
         _box = new TextBox
         {
-            Text = Str(Model.Config, "text", ""),
+            Text = Model.Config.Str("text", ""),
             AcceptsReturn = true,
             AcceptsTab = true,
             TextWrapping = TextWrapping.Wrap,
             Background = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            FontSize = Clamped(Model.Config, "fontSize", 14, 8, 72),
+            FontSize = Model.Config.Clamped("fontSize", 14, 8, 72),
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             MaxLength = 200_000
         };
@@ -380,9 +379,9 @@ public sealed class NotesWidget(WidgetModel m) : WidgetBase(m)
         _box.TextChanged += (_, _) => Model.Set("text", _box.Text);
 
         var root = new DockPanel();
-        if (Str(Model.Config, "title", "").Length > 0)
+        if (Model.Config.Str("title", "").Length > 0)
         {
-            var title = Ui.Title(Str(Model.Config, "title", ""), Theme);
+            var title = Ui.Title(Model.Config.Str("title", ""), Theme);
             DockPanel.SetDock(title, Dock.Top);
             root.Children.Add(title);
         }

@@ -84,7 +84,7 @@ public sealed class CryptoWidget : WidgetBase
             // are no prices.
             _status = _prices.Count == 0 ? "No prices for those coins" : "";
         }
-        catch (NetClient.NetException e) when (e.Failure == NetClient.Failure.Blocked) { _status = "Internet access is off in Privacy settings"; }
+        catch (NetClient.NetException e) when (e.Failure == NetClient.Failure.Disabled) { _status = "Internet access is off in Privacy settings"; }
         catch (Exception e) when (e is HttpRequestException or NetClient.NetException or System.Text.Json.JsonException
                                   or InvalidOperationException or TaskCanceledException or KeyNotFoundException)
         {
