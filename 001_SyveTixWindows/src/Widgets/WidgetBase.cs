@@ -65,6 +65,9 @@ public static class WidgetFactory
 {
     public static FrameworkElement Create(WidgetModel model) => model.Kind switch
     {
+        WidgetKind.Clock => new ClockWidget(model),
+        WidgetKind.Calendar => new CalendarWidget(model),
+        WidgetKind.NowPlaying => new NowPlayingWidget(model),
         WidgetKind.Zone => new ZoneView(model),
         WidgetKind.SystemStats => new StatsWidget(model),
         WidgetKind.Weather => new WeatherWidget(model),
