@@ -71,6 +71,7 @@ public static class WidgetFactory
         WidgetKind.Todo => new TodoWidget(model),
         WidgetKind.Launcher => new LauncherWidget(model),
         WidgetKind.Links => new LinksWidget(model),
+        WidgetKind.Web => new WebWidget(model),
         WidgetKind.Zone => new ZoneView(model),
         WidgetKind.SystemStats => new StatsWidget(model),
         WidgetKind.Weather => new WeatherWidget(model),
@@ -89,7 +90,7 @@ public static class WidgetFactory
         WidgetKind.Noise => new NoiseWidget(model),
         WidgetKind.Network => new NetworkWidget(model),
         WidgetKind.Gpu => new GpuWidget(model),
-        _ when model.Kind.IsMacOnly() => new MacOnlyWidget(model),
-        _ => throw new NotSupportedException($"No view for {model.Kind}"),
+        // What is left is Agenda, Shortcuts and Reminders, the kinds that need a macOS service.
+        _ => new MacOnlyWidget(model),
     };
 }
