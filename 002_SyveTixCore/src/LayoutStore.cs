@@ -10,6 +10,8 @@ public sealed class LayoutStore
     private string BackupPath => Path.Join(Folder, "layout.backup.json");
     /// <summary>Set by EraseAll, so the save on exit can't write the layout back.</summary>
     private bool _erased;
+    /// <summary>Whether the layout file was last read or written whole, so Backup never copies a broken one over a good backup.</summary>
+    private bool _layoutGood;
 
     public LayoutStore(string folder)
     {
@@ -27,7 +29,9 @@ public sealed class LayoutStore
     /// </summary>
     public AppSettings Load(Func<IEnumerable<WidgetItem>> starter)
     {
-        var settings = File.Exists(LayoutPath) ? TryRead(LayoutPath) ?? TryRead(BackupPath) : null;
+        var settings = File.Exists(LayoutPath) ? TryRead(LayoutPath) : null;
+        _layoutGood = settings is not null;
+        if (settings is null && File.Exists(LayoutPath)) settings = TryRead(BackupPath);
         return WithProfile(settings ?? new AppSettings(), starter);
     }
 
@@ -50,7 +54,7 @@ public sealed class LayoutStore
 
     public void Backup()
     {
-        if (File.Exists(LayoutPath)) File.Copy(LayoutPath, BackupPath, overwrite: true);
+        if (_layoutGood) File.Copy(LayoutPath, BackupPath, overwrite: true);
     }
 
     /// <summary>Written to a temp file, then moved over the layout, so a crash never leaves half a file.</summary>
@@ -60,6 +64,7 @@ public sealed class LayoutStore
         var temp = LayoutPath + ".tmp";
         File.WriteAllText(temp, LayoutCodec.Encode(settings));
         File.Move(temp, LayoutPath, overwrite: true);
+        _layoutGood = true;
     }
 
     public void Export(AppSettings settings, string path) => File.WriteAllText(path, LayoutCodec.Encode(settings));

@@ -40,6 +40,9 @@ public class LayoutStoreTests
         store.Backup();
         dir.File("layout.json", "{ not json");
         Assert.Equal(30, store.Load(() => []).GridSize);
+        // The broken file never replaces the good backup.
+        store.Backup();
+        Assert.Equal(30, store.Load(() => []).GridSize);
     }
 
     [Fact]
