@@ -1,11 +1,10 @@
-using System.Diagnostics;
-using System.Media;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SyveTix.Core;
 using SyveTix.Windows.App;
 using SyveTix.Windows.Desktop;
+using SyveTix.Windows.Zones;
 using static SyveTix.Windows.Desktop.Ui;
 
 namespace SyveTix.Windows.Widgets;
@@ -53,16 +52,10 @@ public sealed class LauncherWidget : WidgetBase
             var tile = new StackPanel { Margin = new Thickness(6), Width = labels ? size + 24 : size, Cursor = Cursors.Hand, Background = System.Windows.Media.Brushes.Transparent, ToolTip = name };
             tile.Children.Add(new Image { Source = Icons.For(path, (int)size), Width = size, Height = size });
             if (labels) tile.Children.Add(Text(name, 10).Also(t => { t.TextTrimming = TextTrimming.CharacterEllipsis; t.TextAlignment = TextAlignment.Center; t.Margin = new Thickness(0, 3, 0, 0); }));
-            tile.MouseLeftButtonUp += (_, e) => { Start(path); e.Handled = true; };
+            // Through the shell, as a double-click in Explorer would; one that can't start beeps.
+            tile.MouseLeftButtonUp += (_, e) => { ZoneView.Open([path]); e.Handled = true; };
             wrap.Children.Add(tile);
         }
         Content = new ScrollViewer { Content = wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-    }
-
-    /// <summary>Through the shell, as a double-click in Explorer would; one that can't start beeps.</summary>
-    private static void Start(string path)
-    {
-        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { SystemSounds.Beep.Play(); }
     }
 }

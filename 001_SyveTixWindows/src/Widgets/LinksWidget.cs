@@ -6,6 +6,7 @@ using System.Windows.Input;
 using SyveTix.Core;
 using SyveTix.Windows.App;
 using SyveTix.Windows.Desktop;
+using SyveTix.Windows.Zones;
 using static SyveTix.Windows.Desktop.Ui;
 
 namespace SyveTix.Windows.Widgets;
@@ -46,18 +47,18 @@ public sealed class LinksWidget : WidgetBase
     /// </summary>
     private static void Open(string target)
     {
-        try
+        if (Uri.TryCreate(target, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto))
         {
-            if (Uri.TryCreate(target, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeMailto))
-            {
-                Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
-                return;
-            }
-            var path = uri is { IsFile: true } ? uri.LocalPath : Paths.Normalize(target);
-            if (Directory.Exists(path)) Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
-            else if (File.Exists(path)) Process.Start("explorer.exe", "/select,\"" + path + "\"");
-            else SystemSounds.Beep.Play();
+            ZoneView.Open([uri.AbsoluteUri]);
+            return;
         }
-        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { SystemSounds.Beep.Play(); }
+        var path = uri is { IsFile: true } ? uri.LocalPath : Paths.Normalize(target);
+        if (Directory.Exists(path)) ZoneView.Open([path]);
+        else if (File.Exists(path))
+        {
+            try { Process.Start("explorer.exe", "/select,\"" + path + "\""); }
+            catch (System.ComponentModel.Win32Exception) { SystemSounds.Beep.Play(); }
+        }
+        else SystemSounds.Beep.Play();
     }
 }

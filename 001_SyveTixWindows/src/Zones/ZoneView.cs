@@ -698,7 +698,7 @@ public sealed class ZoneView : ContentControl
         _model.Frame = f with { H = expanded ? Math.Max(e, 120) : HeaderHeight };
     }
 
-    private static void Open(IEnumerable<string> paths)
+    internal static void Open(IEnumerable<string> paths)
     {
         foreach (var p in paths)
             try { Process.Start(new ProcessStartInfo(p) { UseShellExecute = true }); }
