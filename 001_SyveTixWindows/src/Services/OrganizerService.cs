@@ -19,6 +19,8 @@ public sealed class OrganizerService
     /// </summary>
     private readonly Dictionary<string, FolderWatcher> _watchers = new(Paths.Comparer);
     private readonly Dictionary<string, long> _lastSize = new(Paths.Comparer);  // settle test
+    // Files that Undo put back; the rules leave them there, or the watcher would move them again.
+    private readonly HashSet<string> _undone = new(Paths.Comparer);
 
     // Files still being written stay put; come back once they're stable.
     private readonly DispatcherTimer _recheck = new() { Interval = TimeSpan.FromSeconds(4) };
@@ -80,7 +82,8 @@ public sealed class OrganizerService
         var deferred = false;
         // When Settled is false, the right side sets deferred and itself yields false, so the
         // entry is skipped and a recheck gets scheduled below.
-        var jobs = OrganizerPlanner.Plan(entries, rules, e => Settled(e, force) || !(deferred |= true), RecentlyMoved);
+        var jobs = OrganizerPlanner.Plan(entries, rules, e => Settled(e, force) || !(deferred |= true),
+            RecentlyMoved.Concat(_undone).ToHashSet(Paths.Comparer));
 
         int moved = 0;
         foreach (var j in jobs)
@@ -132,6 +135,7 @@ public sealed class OrganizerService
             // Put it back where it was -- next to whatever took that name meanwhile.
             var back = FileOps.UniquePath(m.From);
             if (Directory.Exists(m.To)) Directory.Move(m.To, back); else File.Move(m.To, back);
+            _undone.Add(Paths.Normalize(back));
             // The entry leaves the log only after the move back succeeds.
             Log.Remove(m);
             LogChanged?.Invoke();
