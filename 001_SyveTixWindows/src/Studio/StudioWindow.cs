@@ -23,6 +23,7 @@ public sealed class StudioWindow : Window
     private readonly ListBox _nav;
     private readonly ContentControl _page;
     private WidgetModel? _selected;
+    private string _organizerResult = "";   // outlives the re-renders that the organizer's moves cause
     /// <summary>
     /// These are read on every access, so they always follow AppState.Current.
     /// </summary>
@@ -93,7 +94,8 @@ public sealed class StudioWindow : Window
         var scroll = new ScrollViewer { Content = _page = new ContentControl(), VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Padding = new Thickness(28, 20, 28, 20) };
         split.Children.Add(scroll);
         Content = split;
-        Closed += (_, _) => _instance = null;
+        if (OrganizerService.Instance is { } organizer) organizer.LogChanged += RenderOrganizerIfShown;
+        Closed += (_, _) => { _instance = null; if (OrganizerService.Instance is { } o) o.LogChanged -= RenderOrganizerIfShown; };
     }
 
     private static string Label(StudioSection s) => s switch
@@ -430,6 +432,12 @@ public sealed class StudioWindow : Window
 
     // ---------------------------------------------------------------- organizer
 
+    /// <summary>New moves, and their Undo buttons, appear while the Auto-Organize page is open.</summary>
+    private void RenderOrganizerIfShown()
+    {
+        if ((_nav.SelectedItem as ListBoxItem)?.Tag is StudioSection.Organizer) Render(StudioSection.Organizer);
+    }
+
     private UIElement Organizer()
     {
         var page = Page(
@@ -437,13 +445,15 @@ public sealed class StudioWindow : Window
             P("Rules watch a folder and move matching files somewhere tidier once they've finished copying. Every move is logged below and can be undone. Zones only show files; rules move them.")
         );
 
-        var result = new TextBlock { Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
+        var result = new TextBlock { Text = _organizerResult, Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
         page.Children.Add(Row(Btn("Run All Rules Now", async () =>
         {
             // With no organizer service the count is 0. The text reads "1 file", otherwise "N
             // files".
             var moved = await (OrganizerService.Instance?.RunNow() ?? Task.FromResult(0));
-            result.Text = $"Moved {moved} file{(moved == 1 ? "" : "s")}";
+            // The moves have re-rendered the page by now, so the text goes to the page shown.
+            _organizerResult = $"Moved {moved} file{(moved == 1 ? "" : "s")}";
+            RenderOrganizerIfShown();
         }, true), result));
 
         var add = new ComboBox { Width = 300, HorizontalAlignment = HorizontalAlignment.Left, Text = "Add a rule from a template…", IsEditable = false };
