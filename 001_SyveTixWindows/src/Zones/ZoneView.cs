@@ -426,7 +426,7 @@ public sealed class ZoneView : ContentControl
         var name = _model.Config.Bool("hideExtensions") && !f.IsDirectory
             ? Path.GetFileNameWithoutExtension(f.Name) : f.Name;
 
-        var thumb = new Image { Source = Widgets.Icons.For(f.Path, (int)icon), Width = list ? 18 : icon, Height = list ? 18 : icon };
+        var thumb = new Image { Source = ShellIcons.For(f.Path, icon > 32), Width = list ? 18 : icon, Height = list ? 18 : icon };
         var text = new TextBlock
         {
             Text = name,
