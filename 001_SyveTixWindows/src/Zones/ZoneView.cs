@@ -202,6 +202,8 @@ public sealed class ZoneView : ContentControl
                 if (at >= 0) items.Insert(at, p); else items.Add(p);
             }
             _model.Set("items", items);
+            // A drop on a tile shows every dropped item right before it, on the shelf already or not.
+            if (beforeName is not null) PlaceBefore(incoming.Select(p => Path.GetFileName(p)).ToList(), beforeName);
             return;
         }
 
@@ -235,21 +237,23 @@ public sealed class ZoneView : ContentControl
             pinned.AddRange(stored.Where(n => !pinned.Contains(n, Paths.NameComparer)));
             _model.Set("pinned", pinned);
         }
-        if (beforeName is not null)
-        {
-            // The custom order is rebuilt from the files shown now, minus the dropped names, with
-            // the dropped names inserted before the target. Files [a, b, T, c] plus a drop of x on
-            // T give [a, b, x, T, c]. If the target is missing, for example because it was itself
-            // dropped, the names go at the end.
-            var names = _files.Select(f => f.Name).Where(n => !stored.Contains(n, Paths.NameComparer)).ToList();
-            var at = names.FindIndex(n => Paths.NameComparer.Equals(n, beforeName));
-            names.InsertRange(at < 0 ? names.Count : at, stored);
-            _model.Set("order", names);
-            _model.Set("sort", "custom");
-        }
+        if (beforeName is not null) PlaceBefore(stored, beforeName);
         _selection.Clear();
         foreach (var n in stored) _selection.Add(Path.Join(Source, n));
         _watcher?.Reload();
+    }
+
+    private void PlaceBefore(List<string> stored, string beforeName)
+    {
+        // The custom order is rebuilt from the files shown now, minus the dropped names, with
+        // the dropped names inserted before the target. Files [a, b, T, c] plus a drop of x on
+        // T give [a, b, x, T, c]. If the target is missing, for example because it was itself
+        // dropped, the names go at the end.
+        var names = _files.Select(f => f.Name).Where(n => !stored.Contains(n, Paths.NameComparer)).ToList();
+        var at = names.FindIndex(n => Paths.NameComparer.Equals(n, beforeName));
+        names.InsertRange(at < 0 ? names.Count : at, stored);
+        _model.Set("order", names);
+        _model.Set("sort", "custom");
     }
 
     private void DropOnItem(FileEntry target, string[] paths)
