@@ -15,6 +15,8 @@ public sealed class LauncherWidget : WidgetBase
     public LauncherWidget(WidgetModel m) : base(m)
     {
         AllowDrop = true;
+        // WPF hit-tests only what is painted, so without it an empty App Zone barely takes a drop.
+        Background = System.Windows.Media.Brushes.Transparent;
         DragOver += (_, e) =>
         {
             e.Effects = Apps(e.Data).Any() ? DragDropEffects.Link : DragDropEffects.None;
