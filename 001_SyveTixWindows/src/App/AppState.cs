@@ -167,6 +167,9 @@ public sealed class AppState : INotifyPropertyChanged
         frame.X = copy.Frame.X + 24;
         frame.Y = copy.Frame.Y + 24;
         copy.Frame = frame;
+        // Without the original's saved frames, the next start or display change keeps the copy
+        // where it is instead of putting it back onto the original.
+        copy.DisplayFrames.Clear();
         // The copied zone starts with no pinned entries instead of repeating the original's.
         if (copy.Kind == WidgetKind.Zone)
             copy.Config["pinned"] = ConfigValue.Of(Array.Empty<string>());
