@@ -258,11 +258,11 @@ public sealed class WidgetWindow : Window
         // Size enters in 100-DIP buckets: a 250x180 widget gives 2, and it takes a resize past 300
         // to re-decode.
         string key = $"{path}|{blur}|{dim}|{(int)Math.Max(Width, Height) / 100}";
-        if (key == _imageKey) return;
-        _imageKey = key;
         // A negative padding margin lets the photo fill the whole card under the padding. It is
         // set before the early returns so it always tracks the current padding.
         _imageLayer.Margin = new Thickness(-_card.Padding.Left, -_card.Padding.Top, -_card.Padding.Right, -_card.Padding.Bottom);
+        if (key == _imageKey) return;
+        _imageKey = key;
         if (path.Length == 0 || !System.IO.File.Exists(path)) { _imageLayer.Child = null; return; }
         try
         {
@@ -339,6 +339,8 @@ public sealed class WidgetWindow : Window
         // mapped ones.
         Model.Frame = ToModel(dropped);
         _applyingFrame = false;
+        // A widget grown past its size bucket decodes its background image again, sharp.
+        ApplyImage();
     }
 
     private Rect WorkAreaFor(System.Windows.Point centerDip)
