@@ -136,7 +136,10 @@ public sealed class PhotoWidget : WidgetBase
     /// <summary>
     /// The interval is clamped to between 5 seconds and one day.
     /// </summary>
-    protected override void OnAttach() { _timer.Interval = TimeSpan.FromSeconds(Model.Config.Clamped("interval", 60, 5, 86400)); _timer.Start(); }
+    TimeSpan Interval => TimeSpan.FromSeconds(Model.Config.Clamped("interval", 60, 5, 86400));
+    protected override void OnAttach() { _timer.Interval = Interval; _timer.Start(); }
+    // A new "Change every" from the Studio applies at once, not only after a restart.
+    protected override bool RebuildOn(string key) { if (key == "interval") _timer.Interval = Interval; return true; }
     protected override void OnDetach() => _timer.Stop();
     protected override void Rebuild() => Next();
 
