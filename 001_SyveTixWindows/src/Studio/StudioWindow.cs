@@ -412,6 +412,9 @@ public sealed class StudioWindow : Window
                 var command = new TextBox { Text = m.Config.Str(f.Key, ""), AcceptsReturn = true, MinHeight = 60, Width = 460, HorizontalAlignment = HorizontalAlignment.Left, FontFamily = new System.Windows.Media.FontFamily("Cascadia Mono, Consolas"), TextWrapping = TextWrapping.Wrap };
                 command.LostFocus += (_, _) =>
                 {
+                    // Only an actual edit counts: leaving an imported command untouched keeps it
+                    // waiting for approval.
+                    if (command.Text == m.Config.Str("command", "")) return;
                     m.Set("command", command.Text);
                     m.Set("approvedCommand", command.Text); // edited by hand in the inspector: treated as your own
                 };
