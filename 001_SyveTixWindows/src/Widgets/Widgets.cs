@@ -149,10 +149,18 @@ public sealed class PhotoWidget : WidgetBase
         var exts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { ".jpg", ".jpeg", ".png", ".bmp", ".gif", ".tif", ".tiff", ".webp", ".heic" };
         // The folder is listed again on every step, so added or removed photos show up without
-        // reconfiguring. The list is capped at 5000 files.
-        var files = await Task.Run(() => Directory.Exists(folder)
-            ? Directory.EnumerateFiles(folder).Where(f => exts.Contains(System.IO.Path.GetExtension(f))).Take(5000).ToList()
-            : new List<string>());
+        // reconfiguring. The list is capped at 5000 files. A folder that can't be listed, or
+        // vanishes mid-listing, counts as empty instead of escaping this async void.
+        var files = await Task.Run(() =>
+        {
+            try
+            {
+                return Directory.Exists(folder)
+                    ? Directory.EnumerateFiles(folder).Where(f => exts.Contains(System.IO.Path.GetExtension(f))).Take(5000).ToList()
+                    : new List<string>();
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return new List<string>(); }
+        });
         if (files.Count == 0) { Content = Ui.Text("Choose a photo folder in Configure…", 12, null, Secondary).Also(t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; }); return; }
         // Shuffle can show the same photo twice in a row. Sequential mode wraps with modulo, which
         // also copes with a folder that has shrunk.
@@ -259,6 +267,10 @@ public sealed class NoiseWidget : WidgetBase
     // Shared across noise widgets, so only one sound plays at a time.
     static System.Media.SoundPlayer? _player;
     static bool _playing;
+    // The sound stops when the last noise widget goes, so it never plays with no control left.
+    static int _attached;
+    protected override void OnAttach() => _attached++;
+    protected override void OnDetach() { if (--_attached == 0) Stop(); }
 
     static void Start(string kind)
     {
