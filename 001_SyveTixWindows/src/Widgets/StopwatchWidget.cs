@@ -26,6 +26,8 @@ public sealed class StopwatchWidget : WidgetBase
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMilliseconds(50) };
 
     public StopwatchWidget(WidgetModel m) : base(m) { _timer.Tick += (_, _) => { if (_display is not null) _display.Text = Format(_sw.Elapsed); }; }
+    // A stopwatch still running when the widget comes back resumes its display.
+    protected override void OnAttach() { if (_sw.IsRunning) _timer.Start(); }
     protected override void OnDetach() => _timer.Stop();
 
     private static string Format(TimeSpan t) => t.TotalHours >= 1
