@@ -75,10 +75,11 @@ public sealed class AppState : INotifyPropertyChanged
         // would not be saved.
         ActiveProfile.Widgets = Widgets.Select(w => w.Snapshot()).ToList();
         // A genuine write failure shouldn't take the whole app down with an unhandled
-        // dispatcher exception. Widgets keep their live state; the next debounce retries.
+        // dispatcher exception. Widgets keep their live state, and a failed write schedules the
+        // next debounce to retry.
         try { Store.Save(Settings); }
-        catch (IOException) { }            // disk full, file locked mid-write, cloud-drive oddity
-        catch (UnauthorizedAccessException) { }
+        catch (IOException) { ScheduleSave(); }            // disk full, file locked mid-write, cloud-drive oddity
+        catch (UnauthorizedAccessException) { ScheduleSave(); }
     }
 
     public void SettingsChanged([CallerMemberName] string? name = null)
@@ -174,6 +175,8 @@ public sealed class AppState : INotifyPropertyChanged
         if (copy.Kind == WidgetKind.Zone)
             copy.Config["pinned"] = ConfigValue.Of(Array.Empty<string>());
         Widgets.Add(new WidgetModel(copy));
+        // As in Add, the other zones learn of the new one at once.
+        if (copy.Kind == WidgetKind.Zone) ZonesChanged();
         ScheduleSave();
     }
 
