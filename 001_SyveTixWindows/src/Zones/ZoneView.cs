@@ -68,8 +68,10 @@ public sealed class ZoneView : ContentControl
         {
             if (_hoverExpanded) { _hoverExpanded = false; SetHeight(expanded: false); Render(); }
         };
-        Loaded += (_, _) => { Attach(); Render(); };
-        Unloaded += (_, _) => Detach();
+        // Recompute is always queued on this view's dispatcher, whatever thread raises the event.
+        // Subscribed only while loaded, so an unloaded view is neither kept alive nor recomputed.
+        Loaded += (_, _) => { AppState.Current.ZonesDidChange += OnZonesChanged; Attach(); Render(); };
+        Unloaded += (_, _) => { AppState.Current.ZonesDidChange -= OnZonesChanged; Detach(); };
         model.ConfigChanged += key =>
         {
             // A new source or mode needs a different watcher. Detach first so the old one stops
@@ -77,8 +79,6 @@ public sealed class ZoneView : ContentControl
             if (key is "source" or "mode") { Detach(); Attach(); }
             Recompute();
         };
-        // Recompute is always queued on this view's dispatcher, whatever thread raises the event.
-        AppState.Current.ZonesDidChange += OnZonesChanged;
     }
 
     private void OnZonesChanged() => Dispatcher.InvokeAsync(Recompute);
@@ -417,6 +417,10 @@ public sealed class ZoneView : ContentControl
             Padding = new Thickness(6),
             Focusable = false,
         };
+        // Every render builds a fresh ScrollViewer, so the offset is carried over; otherwise a
+        // click would jump the view to the top and a double-click's second press open another file.
+        scroll.ScrollToVerticalOffset(_scrollOffset);
+        scroll.ScrollChanged += (_, e) => _scrollOffset = e.VerticalOffset;
         // Tile handlers mark the press handled, so only clicks on empty space clear the selection
         // here.
         scroll.MouseLeftButtonDown += (_, _) => { _selection.Clear(); Render(); Focus(); };
@@ -498,6 +502,7 @@ public sealed class ZoneView : ContentControl
 
     private string? _dragCandidate;
     private Point _dragStart;
+    private double _scrollOffset;
     private const double HeaderHeight = 38;
 
     /// Click selects; ctrl-click toggles, shift-click extends from the anchor.
@@ -725,8 +730,10 @@ public sealed class ZoneView : ContentControl
             if (Directory.Exists(path)) Directory.Move(path, dest);
             else File.Move(path, dest, false);
 
-            // Keep curated pins and custom order addressing the right file.
-            foreach (var w in AppState.Current.Widgets.Where(w => w.Kind == WidgetKind.Zone))
+            // Keep curated pins and custom order addressing the right file, in the zones on its
+            // folder only: pins are names, so another folder's file of the same name keeps its own.
+            foreach (var w in AppState.Current.Widgets.Where(w => w.Kind == WidgetKind.Zone
+                && Paths.Same(w.Config.Str("source", Paths.Desktop), Path.GetDirectoryName(path)!)))
             {
                 var pinned = w.Config.List("pinned").Select(n => Paths.NameComparer.Equals(n, current) ? name : n).ToList();
                 var order = w.Config.List("order").Select(n => Paths.NameComparer.Equals(n, current) ? name : n).ToList();
@@ -761,7 +768,8 @@ public sealed class ZoneView : ContentControl
         var folder = Path.GetDirectoryName(paths[0])!;
         var dest = FileOps.UniquePath(Path.Join(folder, (paths.Length == 1
             ? Path.GetFileNameWithoutExtension(paths[0]) : "Archive") + ".zip"));
-        // Zipping runs on the thread pool. The UI doesn't wait, and I/O errors are swallowed.
+        // Zipping runs on the thread pool, and the UI doesn't wait. On an I/O error the partial
+        // archive is removed and a beep tells of the failure.
         _ = Task.Run(() =>
         {
             try
@@ -782,7 +790,11 @@ public sealed class ZoneView : ContentControl
                     }
                 }
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                SystemSounds.Beep.Play();
+                File.Delete(dest);
+            }
         });
     }
 
@@ -812,7 +824,8 @@ public sealed class ZoneView : ContentControl
                 else File.Copy(p, dest);
                 copied.Add(dest);
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            // A copy that fails is heard, so the paste doesn't look complete.
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { SystemSounds.Beep.Play(); }
         }
         // In "everything" mode copies are neither pinned nor selected.
         if (Mode != "everything") Accept(copied, null);
