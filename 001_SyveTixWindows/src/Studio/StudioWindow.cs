@@ -371,9 +371,9 @@ public sealed class StudioWindow : Window
                 break;
             case FieldType.Lines:
                 var lines = new TextBox { Text = string.Join(Environment.NewLine, m.Config.List(f.Key)), AcceptsReturn = true, MinHeight = 80, MaxHeight = 200, Width = 460, HorizontalAlignment = HorizontalAlignment.Left, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, TextWrapping = TextWrapping.NoWrap };
-                // The text is split on CRLF or LF, empty lines are dropped, and each remaining
-                // line is trimmed.
-                lines.LostFocus += (_, _) => m.Set(f.Key, lines.Text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()));
+                // The text is split on CRLF or LF, each line is trimmed, and lines left empty are
+                // dropped.
+                lines.LostFocus += (_, _) => m.Set(f.Key, lines.Text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0));
                 editor = lines;
                 break;
             case FieldType.Kinds:
@@ -575,8 +575,8 @@ public sealed class StudioWindow : Window
         {
             var text = tb.Text.Trim().ToUpperInvariant();
             // Input is trimmed and upper-cased, so " #1a2b3c" becomes "#1A2B3C". "123456" or
-            // "#12G456" is not stored, and the box shows the value passed in again.
-            if (text.Length == 7 && text[0] == '#' && text.Skip(1).All(System.Uri.IsHexDigit)) set(text);
+            // "#12G456" is not stored, and the box shows the last stored value again.
+            if (text.Length == 7 && text[0] == '#' && text.Skip(1).All(System.Uri.IsHexDigit)) { set(text); value = text; }
             else tb.Text = value;
         };
         return tb;
