@@ -105,16 +105,17 @@ public sealed class WidgetWindow : Window
         MouseLeave += (_, _) => UpdateHandles(false);
 
         Model.PropertyChanged += OnModelChanged;
-        Model.ConfigChanged += key =>
+        Action<string> onConfig = key =>
         {
             if (key == "floating") ApplyLevel();
             if (key is "clickThrough" or "private") ApplyFlags();
             if (key is "material" or "tintHex" or "bgImage" or "tintOpacity" or "gradA" or "gradB" or "bgDim" or "bgBlur") ApplyTheme();
         };
+        Model.ConfigChanged += onConfig;
         AppState.Current.PropertyChanged += OnStateChanged;
-        // AppState.Current outlives this window; unsubscribing keeps the closed window from being
-        // held and updated.
-        Closed += (_, _) => { AppState.Current.PropertyChanged -= OnStateChanged; Model.PropertyChanged -= OnModelChanged; };
+        // AppState.Current and the model can outlive this window; unsubscribing keeps the closed
+        // window from being held and updated.
+        Closed += (_, _) => { AppState.Current.PropertyChanged -= OnStateChanged; Model.PropertyChanged -= OnModelChanged; Model.ConfigChanged -= onConfig; };
     }
 
     private void OnModelChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
