@@ -157,7 +157,7 @@ public sealed class SystemMonitor
         // Stats is a record holding arrays, so record equality always differs: compare the
         // shown values instead. Store always but notify only on a real change.
         var changed = next.Cpu != Current.Cpu || next.MemUsed != Current.MemUsed
-            || next.Battery != Current.Battery
+            || next.Battery != Current.Battery || next.Charging != Current.Charging || next.BatteryMinutes != Current.BatteryMinutes
             || next.NetIn != Current.NetIn || next.NetOut != Current.NetOut
             || next.DiskUsed != Current.DiskUsed || next.Gpu != Current.Gpu;
         Current = next;
