@@ -18,6 +18,7 @@ public sealed class FolderWatcher : IDisposable
 
     private FileSystemWatcher? _fsw;
     private readonly Timer _debounce, _retry;
+    private bool _disposed;
 
     public string Path { get; }
     public bool Loaded { get; private set; }
@@ -93,13 +94,15 @@ public sealed class FolderWatcher : IDisposable
             bool changed = !Loaded || e.Count != Entries.Count || !e.SequenceEqual(Entries);
             Entries = e; Loaded = true;
             if (changed) Changed?.Invoke();
-            // If the folder vanished under a live watcher, retry until Watch can rebuild it.
-            if (!Directory.Exists(path) && !_retry.IsEnabled) _retry.Start();
+            // If the folder vanished under a live watcher, retry until Watch can rebuild it. A
+            // listing that ends after Dispose starts nothing.
+            if (!_disposed && !Directory.Exists(path) && !_retry.IsEnabled) _retry.Start();
         }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     public void Dispose()
     {
+        _disposed = true;
         _fsw?.Dispose();
         _debounce.Stop();
         _retry.Stop();
