@@ -246,6 +246,7 @@ public sealed class WeatherWidget : WidgetBase
 {
     WeatherData? _data;
     string? _error;
+    int _loads;
     readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMinutes(30) };
 
     public WeatherWidget(WidgetModel m) : base(m)
@@ -279,10 +280,14 @@ public sealed class WeatherWidget : WidgetBase
         // through.
         if (!Model.IsVisibleOnScreen && _data is not null) return;
         var city = Model.Config.Str("city", "London");
+        var load = ++_loads;
         try
         {
-            _data = await WeatherService.Get(AppState.Current.Net, city,
+            var data = await WeatherService.Get(AppState.Current.Net, city,
                 Model.Config.Bool("fahrenheit", !System.Globalization.RegionInfo.CurrentRegion.IsMetric));
+            // A late reply to an earlier load, for a city or unit since changed, is dropped.
+            if (load != _loads) return;
+            _data = data;
             _error = null;
         }
         catch (NetClient.NetException e) when (e.Failure == NetClient.Failure.Disabled)
