@@ -30,7 +30,7 @@ public sealed class NowPlayingService
                 _mgr = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
                 // WinRT raises these events off the UI thread; Dispatch moves the work onto the
                 // WPF dispatcher, or drops it when no Application exists.
-                _mgr.CurrentSessionChanged += (_, _) => Dispatch(Attach);
+                _mgr.CurrentSessionChanged += OnCurrentSessionChanged;
                 Attach();
             }
         }
@@ -41,16 +41,35 @@ public sealed class NowPlayingService
     {
         // Clamped at zero so surplus Release calls can't leave the count negative; the next Retain
         // then requests a fresh manager.
-        if (--_refs <= 0) { _refs = 0; _session = null; _mgr = null; }
+        // The handlers are taken off, so a released manager and session stop calling in.
+        if (--_refs <= 0)
+        {
+            _refs = 0; Unhook(); _session = null;
+            if (_mgr is not null) _mgr.CurrentSessionChanged -= OnCurrentSessionChanged;
+            _mgr = null;
+        }
+    }
+
+    private void OnCurrentSessionChanged(GlobalSystemMediaTransportControlsSessionManager _, object __) => Dispatch(Attach);
+    private void OnSessionChanged(GlobalSystemMediaTransportControlsSession _, object __) => Dispatch(Refresh);
+
+    private void Unhook()
+    {
+        if (_session is null) return;
+        _session.MediaPropertiesChanged -= OnSessionChanged;
+        _session.PlaybackInfoChanged -= OnSessionChanged;
     }
 
     private void Attach()
     {
+        // The old session's handlers go first, so a switched or re-reported session doesn't
+        // stack them.
+        Unhook();
         _session = _mgr?.GetCurrentSession();
         // No session clears the shown track and still notifies, so listeners blank their display.
         if (_session is null) { Title = ""; Artist = ""; Playing = false; Changed?.Invoke(); return; }
-        _session.MediaPropertiesChanged += (_, _) => Dispatch(Refresh);
-        _session.PlaybackInfoChanged += (_, _) => Dispatch(Refresh);
+        _session.MediaPropertiesChanged += OnSessionChanged;
+        _session.PlaybackInfoChanged += OnSessionChanged;
         Refresh();
     }
 
