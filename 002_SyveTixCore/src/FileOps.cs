@@ -78,9 +78,17 @@ public static class FileOps
         }
     }
 
-    /// Compare volumes by filesystem root. Windows: "C:\" vs "D:\", Unix: "/"
+    /// Compare volumes by the deepest mount point holding each path. Windows: "C:\" vs "D:\",
+    /// Unix: "/" vs "/mnt/usb", where every root alone would be "/".
     public static bool SameVolume(string a, string b) =>
-        string.Equals(Path.GetPathRoot(Path.GetFullPath(a)), Path.GetPathRoot(Path.GetFullPath(b)), StringComparison.OrdinalIgnoreCase);
+        string.Equals(Volume(a), Volume(b), StringComparison.OrdinalIgnoreCase);
+
+    static string? Volume(string path)
+    {
+        var full = Path.GetFullPath(path);
+        return DriveInfo.GetDrives().Select(d => d.Name).Where(m => Paths.Same(m, full) || Paths.IsInside(full, m))
+            .MaxBy(m => m.Length) ?? Path.GetPathRoot(full);
+    }
 
     /// Can throw. On the same volume: move. Across volumes: copy fallback.
     public static string MoveOrCopy(string src, string folder)

@@ -134,6 +134,20 @@ public class FileOpsTests
     }
 
     [Fact]
+    public void MoveOrCopyTakesAFolderToAnotherMount()
+    {
+        // On Linux /dev/shm is a mount of its own, though its root is "/" like the temp folder's.
+        if (!Directory.Exists("/dev/shm")) return;
+        using var dir = new TempDir();
+        var src = Path.Join(dir.Path, "photos");
+        Directory.CreateDirectory(src);
+        File.WriteAllText(Path.Join(src, "a.txt"), "x");
+        var other = Path.Join("/dev/shm", "syvetix-" + Guid.NewGuid().ToString("N"));
+        try { Assert.Equal("x", File.ReadAllText(Path.Join(FileOps.MoveOrCopy(src, other), "a.txt"))); }
+        finally { Directory.Delete(other, true); }
+    }
+
+    [Fact]
     public void ListSkipsDotFilesAndAMissingFolderIsEmpty()
     {
         using var dir = new TempDir();
