@@ -107,8 +107,9 @@ public sealed class CalculatorEngine
         Fresh = true;
     }
 
-    /// <summary>The most digits a typed number can have.</summary>
-    public const int MaxDigits = 16;
+    /// <summary>The most digits a typed number can have, so it stays below the 1e15 that Show
+    /// can display.</summary>
+    public const int MaxDigits = 15;
 
     /// <summary>
     /// An unknown operator yields the second operand unchanged.

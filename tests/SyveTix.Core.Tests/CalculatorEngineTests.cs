@@ -29,8 +29,8 @@ public class CalculatorEngineTests
     }
 
     [Fact]
-    public void TypingStopsAtSixteenDigits() =>
-        Assert.Equal("1234567890123456", Keys([.. "12345678901234567".Select(ch => ch.ToString())]).Display);
+    public void TypingStopsAtFifteenDigits() =>
+        Assert.Equal("123456789012345", Keys([.. "1234567890123456".Select(ch => ch.ToString())]).Display);
 
     [Fact]
     public void BackspaceEditsOnlyTypedNumbers()
