@@ -68,17 +68,18 @@ public sealed class ZoneView : ContentControl
         {
             if (_hoverExpanded) { _hoverExpanded = false; SetHeight(expanded: false); Render(); }
         };
-        // Recompute is always queued on this view's dispatcher, whatever thread raises the event.
-        // Subscribed only while loaded, so an unloaded view is neither kept alive nor recomputed.
-        Loaded += (_, _) => { AppState.Current.ZonesDidChange += OnZonesChanged; Attach(); Render(); };
-        Unloaded += (_, _) => { AppState.Current.ZonesDidChange -= OnZonesChanged; Detach(); };
-        model.ConfigChanged += key =>
+        Action<string> onConfig = key =>
         {
             // A new source or mode needs a different watcher. Detach first so the old one stops
             // calling Recompute.
             if (key is "source" or "mode") { Detach(); Attach(); }
             Recompute();
         };
+        // Recompute is always queued on this view's dispatcher, whatever thread raises the event.
+        // Both events are followed only while loaded, so an unloaded view, such as a closed
+        // mirror's, is neither kept alive nor recomputed.
+        Loaded += (_, _) => { AppState.Current.ZonesDidChange += OnZonesChanged; model.ConfigChanged += onConfig; Attach(); Render(); };
+        Unloaded += (_, _) => { AppState.Current.ZonesDidChange -= OnZonesChanged; model.ConfigChanged -= onConfig; Detach(); };
     }
 
     private void OnZonesChanged() => Dispatcher.InvokeAsync(Recompute);
