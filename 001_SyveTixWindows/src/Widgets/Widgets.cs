@@ -46,6 +46,7 @@ public sealed class CryptoWidget : WidgetBase
     readonly System.Windows.Threading.DispatcherTimer _timer = new() { Interval = TimeSpan.FromMinutes(5) };
     List<(string, double, double)> _prices = new();
     string _status = "Loading…";
+    int _loads;
 
     public CryptoWidget(WidgetModel m) : base(m) =>
         _timer.Tick += (_, _) => _ = Load();
@@ -66,10 +67,13 @@ public sealed class CryptoWidget : WidgetBase
         var ids = Validators.CryptoIds(Model.Config.Str("coins", "bitcoin, ethereum, solana"));
         var cur = Validators.Currency(Model.Config.Str("currency", "usd"));
         if (ids.Count == 0) { _status = "Add coin names in Configure…"; Rebuild(); return; }
+        var load = ++_loads;
         try
         {
             var body = await AppState.Current.Net.GetAsync(new Uri(
                 $"https://api.coingecko.com/api/v3/simple/price?ids={string.Join(',', ids)}&vs_currencies={cur}&include_24hr_change=true"));
+            // A late reply to an earlier load, for coins or a currency since changed, is dropped.
+            if (load != _loads) return;
             // Coins keep the user's order; ones the service doesn't know are
             // left out, and only an empty result is reported.
             using var doc = System.Text.Json.JsonDocument.Parse(body);
