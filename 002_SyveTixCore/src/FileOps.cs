@@ -80,14 +80,17 @@ public static class FileOps
 
     /// Compare volumes by the deepest mount point holding each path. Windows: "C:\" vs "D:\",
     /// Unix: "/" vs "/mnt/usb", where every root alone would be "/".
-    public static bool SameVolume(string a, string b) =>
-        string.Equals(Volume(a), Volume(b), StringComparison.OrdinalIgnoreCase);
+    public static bool SameVolume(string a, string b)
+    {
+        // The mount table is read once for both paths.
+        var mounts = DriveInfo.GetDrives().Select(d => d.Name).ToList();
+        return string.Equals(Volume(a, mounts), Volume(b, mounts), StringComparison.OrdinalIgnoreCase);
+    }
 
-    static string? Volume(string path)
+    static string? Volume(string path, List<string> mounts)
     {
         var full = Path.GetFullPath(path);
-        return DriveInfo.GetDrives().Select(d => d.Name).Where(m => Paths.Same(m, full) || Paths.IsInside(full, m))
-            .MaxBy(m => m.Length) ?? Path.GetPathRoot(full);
+        return mounts.Where(m => Paths.Same(m, full) || Paths.IsInside(full, m)).MaxBy(m => m.Length) ?? Path.GetPathRoot(full);
     }
 
     /// Can throw. On the same volume: move. Across volumes: copy fallback.
