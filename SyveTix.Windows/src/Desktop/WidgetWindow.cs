@@ -129,7 +129,7 @@ public sealed class WidgetWindow : Window
         if (e.PropertyName is "Theme" or nameof(AppState.Settings)) ApplyTheme();
     }
 
-    // MARK: Level (below normal windows => always visible - WIND-01)
+    // MARK: Level (below normal windows => always visible)
 
     protected override void OnSourceInitialized(EventArgs e)
     {
@@ -194,7 +194,7 @@ public sealed class WidgetWindow : Window
             0, 0, 0, 0, Native.SWP_NOMOVE | Native.SWP_NOSIZE | Native.SWP_NOACTIVATE);
     }
 
-    // MARK: Frame (model -> DIPs, cross-display mirroring applied here - RES-03)
+    // MARK: Frame (model -> DIPs, cross-display mirroring applied here)
 
     private void ApplyFrame()
     {
@@ -248,7 +248,7 @@ public sealed class WidgetWindow : Window
         ApplyImage();
     }
 
-    /// <summary>SPEC §6.12 backgroundImage primitive: Aspect-Fill (centre-cropped) + blur + dim within the
+    /// <summary>The background image: Aspect-Fill (centre-cropped) + blur + dim within the
     /// widget area. Decodes once per file/pixel-size and freezes, so the layered desktop can afford a
     /// widget per wallpaper/photo; a missing/unsupported file is a silent fallback to the normal material.</summary>
     private void ApplyImage()
@@ -302,7 +302,7 @@ public sealed class WidgetWindow : Window
         _resize.Visibility = showGrab || (app.IsEditing && !locked) ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    // Press-drag from anywhere on the widget repositions it - but `locked` wins (widget-controls).
+    // Press-drag from anywhere on the widget repositions it - but `locked` wins.
     public void BeginMove()
     {
         if (Model.Config.Bool("locked")) return;
