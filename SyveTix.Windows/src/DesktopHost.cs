@@ -11,15 +11,11 @@ using SyveTix.Windows.Widgets;
 namespace SyveTix.Windows;
 
 /// <summary>
-/// Owns every desktop card window. Each widget gets its own WindowModel-backed
+/// Owns every desktop card window. Each widget gets its own WidgetModel-backed
 /// window docked to the desktop layer.
 /// </summary>
 public sealed class DesktopHost
 {
-    private const uint SwpNoSize = 0x0001;
-    private const uint SwpNoMove = 0x0002;
-    private const uint SwpNoActivate = 0x0010;
-
     private readonly AppState _state;
     private readonly Dictionary<Guid, WidgetWindow> _windows = new();
     // Secondary-display mirrors: widget id → (display key → window).
@@ -227,7 +223,7 @@ public sealed class DesktopHost
             foreach (var hwnd in handles.Where(h => h != IntPtr.Zero))
             {
                 Native.SetWindowPos(hwnd, Native.HWND_BOTTOM, 0, 0, 0, 0,
-                    SwpNoSize | SwpNoMove | SwpNoActivate);
+                    Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOACTIVATE);
             }
         }
     }
@@ -313,7 +309,7 @@ public sealed class DesktopHost
     /// </summary>
     private void ScreensChanged(bool initial)
     {
-        var areas = Displays.WorkAreas().Select(a => a.Item2).ToList();
+        var areas = Displays.WorkAreas().Select(a => a.Area).ToList();
         // With no work areas, nothing is resolved, and the frames and CurrentKey stay untouched.
         if (areas.Count == 0)
         {

@@ -206,7 +206,7 @@ public sealed class WidgetWindow : Window
     {
         // Mirrored widget on its host display => the host's layout mapped onto the active display.
         if (MirrorOn != null && Displays.Area(MirrorOn) is Rect host)
-            return DisplayLayout.Map(f, Displays.Containing(f).Item2, host);
+            return DisplayLayout.Map(f, Displays.Containing(f).Bounds, host);
         return f;
     }
 
@@ -214,7 +214,7 @@ public sealed class WidgetWindow : Window
     {
         // Inverse of ToWindow with source and target areas swapped; the two must stay in step.
         if (MirrorOn != null && Displays.Area(MirrorOn) is Rect host)
-            return DisplayLayout.Map(w, host, Displays.Containing(Model.Frame).Item2);
+            return DisplayLayout.Map(w, host, Displays.Containing(Model.Frame).Bounds);
         return w;
     }
 

@@ -356,7 +356,7 @@ public sealed class StudioWindow : Window
                 // This picks the option whose value matches the stored string, with the first
                 // option's value as the default. Unknown stored values fall back to the first
                 // item, so Options must not be empty.
-                choice.SelectedItem = choice.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == m.Config.Str(f.Key, f.Options[0].Item1)) ?? choice.Items[0];
+                choice.SelectedItem = choice.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == m.Config.Str(f.Key, f.Options[0].value)) ?? choice.Items[0];
                 choice.SelectionChanged += (_, _) =>
                 {
                     if (choice.SelectedItem is ComboBoxItem item && item.Tag is string value)
