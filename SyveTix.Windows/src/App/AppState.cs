@@ -289,10 +289,10 @@ public sealed class AppState : INotifyPropertyChanged
             Frame = new Rect(area.Left + m, area.Top + m, 340, 230),
             Config = new()
             {
-                ["title"] = Jf("Documents"),
-                ["mode"] = Jf("rules"),
-                ["source"] = Jf(desk),
-                ["accentHex"] = Jf("#0A84FF"),
+                ["title"] = ConfigValue.Of("Documents"),
+                ["mode"] = ConfigValue.Of("rules"),
+                ["source"] = ConfigValue.Of(desk),
+                ["accentHex"] = ConfigValue.Of("#0A84FF"),
                 ["kinds"] = ConfigValue.Of(new[] { "documents", "pdfs", "spreadsheets", "presentations" }),
             },
         };
@@ -302,10 +302,10 @@ public sealed class AppState : INotifyPropertyChanged
             Frame = new Rect(area.Left + m, area.Top + m + 250, 340, 200),
             Config = new()
             {
-                ["title"] = Jf("Images & Screenshots"),
-                ["mode"] = Jf("rules"),
-                ["source"] = Jf(desk),
-                ["accentHex"] = Jf("#BF5AF2"),
+                ["title"] = ConfigValue.Of("Images & Screenshots"),
+                ["mode"] = ConfigValue.Of("rules"),
+                ["source"] = ConfigValue.Of(desk),
+                ["accentHex"] = ConfigValue.Of("#BF5AF2"),
                 ["kinds"] = ConfigValue.Of(new[] { "images", "screenshots" }),
             },
         };
@@ -315,10 +315,10 @@ public sealed class AppState : INotifyPropertyChanged
             Frame = new Rect(area.Left + m, area.Top + m + 470, 340, 200),
             Config = new()
             {
-                ["title"] = Jf("Other Files"),
-                ["mode"] = Jf("unsorted"),
-                ["source"] = Jf(desk),
-                ["accentHex"] = Jf("#FF9F0A"),
+                ["title"] = ConfigValue.Of("Other Files"),
+                ["mode"] = ConfigValue.Of("unsorted"),
+                ["source"] = ConfigValue.Of(desk),
+                ["accentHex"] = ConfigValue.Of("#FF9F0A"),
             },
         };
     }
@@ -333,6 +333,4 @@ public sealed class AppState : INotifyPropertyChanged
 
     void Raise([CallerMemberName] string? name = null)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
-
-    internal static ConfigValue Jf(string s) => ConfigValue.Of(s);
 }
