@@ -36,9 +36,9 @@ public static class ZoneResolver
         var zoneFolders = zones.Where(z => z.Id != zone.Id && !IsReference(z.Mode)).Select(z => z.Source).ToHashSet(Paths.Comparer);
         // Entry paths are normalized before comparison, so a folder another zone collects from is
         // hidden here.
-        var base_ = entries.Where(e => !zoneFolders.Contains(Paths.Normalize(e.Path))).ToList();
+        var visible = entries.Where(e => !zoneFolders.Contains(Paths.Normalize(e.Path))).ToList();
         // An "everything" zone skips pins and rules but still hides other zones' folders.
-        if (zone.Mode == "everything") return base_;
+        if (zone.Mode == "everything") return visible;
 
         // Zones sharing this folder that split its files between them.
         var siblings = zones.Where(z => Paths.Comparer.Equals(z.Source, zone.Source) && z.Mode is "rules" or "unsorted").ToList();
@@ -56,7 +56,7 @@ public static class ZoneResolver
         // unsorted is never an owner, so it gets nothing past this point.
         var leftovers = siblings.FirstOrDefault(z => z.Mode == "unsorted")?.Id;
 
-        return base_.Where(e =>
+        return visible.Where(e =>
         {
             // Pins match by file name, not full path, and win over every rule.
             if (pinnedOwner.TryGetValue(e.Name, out var owner)) return owner == zone.Id;

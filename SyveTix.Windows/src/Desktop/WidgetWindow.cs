@@ -295,8 +295,8 @@ public sealed class WidgetWindow : Window
         bool locked = Model.Config.Bool("locked");
         _editOverlay.Visibility = app.IsEditing ? Visibility.Visible : Visibility.Collapsed;
         // In edit mode the overlay takes over from the hover handles.
-        bool hover2 = !app.IsEditing && hover;
-        bool showGrab = hover2 && app.Settings.HoverHandles && !locked;
+        bool hovering = !app.IsEditing && hover;
+        bool showGrab = hovering && app.Settings.HoverHandles && !locked;
         // Zones never get the grab capsule but can still get the resize corner.
         _grab.Visibility = showGrab && Model.Kind != WidgetKind.Zone ? Visibility.Visible : Visibility.Collapsed;
         _resize.Visibility = showGrab || (app.IsEditing && !locked) ? Visibility.Visible : Visibility.Collapsed;

@@ -65,10 +65,10 @@ public static class Uninstaller
         if (!CanRemove(dir)) return false;
         // Working directory is the temp folder so the cmd process is never sitting inside the
         // folder it deletes.
-        ProcessStartInfo CmIn(string a) => new("cmd.exe")
+        ProcessStartInfo CmdInfo(string a) => new("cmd.exe")
         { Arguments = a, UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetTempPath() };
         // /d - never run AutoRun registry commands in this throwaway cmd.
-        var inner = CmIn($"/d /c \"ping -n 4 127.0.0.1 >nul & rmdir /s /q \"{dir}\"\"");
+        var inner = CmdInfo($"/d /c \"ping -n 4 127.0.0.1 >nul & rmdir /s /q \"{dir}\"\"");
         // Not awaited. True means only that cmd started; the removal happens about three seconds
         // later, after four pings.
         try { Process.Start(inner); return true; }

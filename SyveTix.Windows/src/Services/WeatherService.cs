@@ -23,14 +23,14 @@ public static class WeatherService
             return hit.Data;
         if (!Geo.TryGetValue(city.ToLowerInvariant(), out var where))
         {
-            using var doc0 = System.Text.Json.JsonDocument.Parse(await net.GetAsync(new Uri(
+            using var geoDoc = System.Text.Json.JsonDocument.Parse(await net.GetAsync(new Uri(
                 "https://geocoding-api.open-meteo.com/v1/search?count=1&name=" + Uri.EscapeDataString(city))));
             // "results" is absent when nothing matches.
-            if (!doc0.RootElement.TryGetProperty("results", out var hits0) || hits0.GetArrayLength() == 0)
+            if (!geoDoc.RootElement.TryGetProperty("results", out var results) || results.GetArrayLength() == 0)
                 throw new InvalidDataException("City not found");
-            var r0 = hits0[0];
-            where = (r0.GetProperty("latitude").GetDouble(), r0.GetProperty("longitude").GetDouble(),
-                Core.Validators.Clip(r0.GetProperty("name").GetString(), 80));
+            var place = results[0];
+            where = (place.GetProperty("latitude").GetDouble(), place.GetProperty("longitude").GetDouble(),
+                Core.Validators.Clip(place.GetProperty("name").GetString(), 80));
             Geo[city.ToLowerInvariant()] = where;
         }
 

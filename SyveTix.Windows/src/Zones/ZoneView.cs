@@ -230,9 +230,9 @@ public sealed class ZoneView : ContentControl
                          w.Kind == WidgetKind.Zone && w.Id != _model.Id &&
                          Paths.Same(w.Config.Str("source", Paths.Desktop), Source)))
             {
-                var op = w.Config.List("pinned");
-                if (op.Any(n => stored.Contains(n, Paths.NameComparer)))
-                    w.Set("pinned", op.Where(n => !stored.Contains(n, Paths.NameComparer)));
+                var otherPins = w.Config.List("pinned");
+                if (otherPins.Any(n => stored.Contains(n, Paths.NameComparer)))
+                    w.Set("pinned", otherPins.Where(n => !stored.Contains(n, Paths.NameComparer)));
             }
             var pinned = _model.Config.List("pinned").ToList();
             pinned.AddRange(stored.Where(n => !pinned.Contains(n, Paths.NameComparer)));
