@@ -224,7 +224,7 @@ public sealed class StudioWindow : Window
                     };
                     var stack = new StackPanel();
                     stack.Children.Add(new TextBlock { Text = preset.Title, FontWeight = FontWeights.SemiBold, FontSize = 14 });
-                    stack.Children.Add(new TextBlock { Text = preset.Subtitle + (WidgetKinds.IsMacOnly(preset.Kind) ? "" : ""), TextWrapping = TextWrapping.Wrap, Opacity = 0.65, FontSize = 12, Height = 34, Margin = new Thickness(0, 2, 0, 8) });
+                    stack.Children.Add(new TextBlock { Text = preset.Subtitle, TextWrapping = TextWrapping.Wrap, Opacity = 0.65, FontSize = 12, Height = 34, Margin = new Thickness(0, 2, 0, 8) });
                     stack.Children.Add(Btn(WidgetKinds.IsMacOnly(preset.Kind) ? "macOS only" : "Add to Desktop", () =>
                     {
                         // macOS-only presets get a non-primary "macOS only" button whose click
@@ -627,9 +627,8 @@ public sealed class StudioWindow : Window
             H2("What leaves your PC, and only when you use it"));
         foreach (var d in Core.Privacy.Disclosures)
         {
-            page.Children.Add(new StackPanel { Margin = new Thickness(0, 4, 0, 8) });
-            // The panel just added is fetched back as the last child so its rows can be filled.
-            var box = (StackPanel)page.Children[page.Children.Count - 1];
+            var box = new StackPanel { Margin = new Thickness(0, 4, 0, 8) };
+            page.Children.Add(box);
             box.Children.Add(new TextBlock { Text = d.Service, FontWeight = FontWeights.SemiBold });
             box.Children.Add(new TextBlock { Text = "Sends: " + d.Sends, TextWrapping = TextWrapping.Wrap });
             box.Children.Add(new TextBlock { Text = d.When, Opacity = 0.6, FontSize = 12 });
