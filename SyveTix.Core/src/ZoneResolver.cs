@@ -12,7 +12,7 @@ public sealed class ZoneSpec
     public static ZoneSpec From(WidgetItem w, string defaultSource) => new()
     {
         Id = w.Id,
-        Source = SyveTix.Core.Paths.Normalize(w.Config.Str("source", defaultSource)),
+        Source = Paths.Normalize(w.Config.Str("source", defaultSource)),
         Mode = w.Config.Str("mode", "rules"),
         Match = new FileMatch(w.Config.List("kinds").Select(FileKinds.TryParse).OfType<FileKind>(), w.Config.Str("extensions", ""), w.Config.Str("nameContains", "")),
         Pinned = w.Config.List("pinned"),

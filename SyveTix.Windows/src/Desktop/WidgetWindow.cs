@@ -329,11 +329,11 @@ public sealed class WidgetWindow : Window
         // The work area comes from the display under the widget's centre.
         var wa = WorkAreaFor(new System.Windows.Point(Left + Width / 2, Top + Height / 2));
         var raw = new Rect(Snapper.Grid(Left, grid), Snapper.Grid(Top, grid), Snapper.Grid(Width, grid), Snapper.Grid(Height, grid));
-        var min = SyveTix.Core.WidgetKinds.MinSize(Model.Kind);
+        var min = WidgetKinds.MinSize(Model.Kind);
         // Size is first raised to the minimum, then capped by the work area, so the work area wins
         // when the minimum does not fit.
         var sized = raw with { W = Math.Min(Math.Max(raw.W, min.Width), wa.W), H = Math.Min(Math.Max(raw.H, min.Height), wa.H) };
-        var dropped = SyveTix.Core.Snapper.Clamp(sized, wa);
+        var dropped = Snapper.Clamp(sized, wa);
         _applyingFrame = true;
         Left = dropped.X; Top = dropped.Y; Width = dropped.W; Height = dropped.H;
         // The model keeps host-display coordinates for mirrored widgets; the window keeps the

@@ -6,7 +6,6 @@ using SyveTix.Core;
 using SyveTix.Windows.App;
 using SyveTix.Windows.Desktop;
 using SyveTix.Windows.Services;
-using media = System.Windows.Media;
 
 namespace SyveTix.Windows.Studio;
 
@@ -85,7 +84,7 @@ public sealed class StudioWindow : Window
         var sidebar = new Border
         {
             Child = _nav,
-            Background = new SolidColorBrush(media.Color.FromArgb(18, 128, 128, 128)),
+            Background = new SolidColorBrush(Color.FromArgb(18, 128, 128, 128)),
             Padding = new Thickness(8, 16, 8, 8),
         };
         DockPanel.SetDock(sidebar, Dock.Left);
@@ -153,7 +152,7 @@ public sealed class StudioWindow : Window
             // The accent is read when the button is built. Buttons already on screen keep their
             // colour until their page is rebuilt.
             b.Background = Ui.Brush(S.Theme.AccentHex, 1);
-            b.Foreground = media.Brushes.White;
+            b.Foreground = Brushes.White;
             b.BorderThickness = new Thickness(0);
         }
         b.Click += (_, _) => a();
@@ -220,7 +219,7 @@ public sealed class StudioWindow : Window
                     {
                         Width = 220, Margin = new Thickness(0, 0, 12, 12), Padding = new Thickness(14),
                         CornerRadius = new CornerRadius(14),
-                        Background = new SolidColorBrush(media.Color.FromArgb(22, 128, 128, 128)),
+                        Background = new SolidColorBrush(Color.FromArgb(22, 128, 128, 128)),
                     };
                     var stack = new StackPanel();
                     stack.Children.Add(new TextBlock { Text = preset.Title, FontWeight = FontWeights.SemiBold, FontSize = 14 });
@@ -486,7 +485,7 @@ public sealed class StudioWindow : Window
             var card = new Border
             {
                 Padding = new Thickness(14), Margin = new Thickness(0, 12, 0, 0), CornerRadius = new CornerRadius(12),
-                Background = new SolidColorBrush(media.Color.FromArgb(18, 128, 128, 128)),
+                Background = new SolidColorBrush(Color.FromArgb(18, 128, 128, 128)),
             };
             var stack = new StackPanel();
             // Toggling a rule saves it without re-rendering. Deleting one re-renders the list.
@@ -531,7 +530,7 @@ public sealed class StudioWindow : Window
                 BorderThickness = new Thickness(S.Theme.Name == theme.Name ? 3 : 1),
                 BorderBrush = Ui.Brush(theme.AccentHex),
                 Background = theme.Material == "gradient" ? new LinearGradientBrush(Ui.Hex(theme.GradientA), Ui.Hex(theme.GradientB), 45) : Ui.Brush(theme.Material == "solid" ? theme.SolidHex : theme.Appearance == "light" ? "#F2F2F2" : "#1E1E24"),
-                Content = new TextBlock { Text = theme.Name, Foreground = theme.Appearance == "light" ? media.Brushes.Black : media.Brushes.White, FontWeight = FontWeights.SemiBold },
+                Content = new TextBlock { Text = theme.Name, Foreground = theme.Appearance == "light" ? Brushes.Black : Brushes.White, FontWeight = FontWeights.SemiBold },
             };
             // A clone is assigned rather than the preset itself, and the page re-renders to move
             // the thick border onto the chosen theme.
@@ -665,7 +664,7 @@ public sealed class StudioWindow : Window
             DesktopIcons.Show();
             // The window list is copied first, because closing a window removes it from
             // Application.Current.Windows while the loop walks it.
-            foreach (var w in Application.Current.Windows.Cast<Window>().ToList()) if (w is Desktop.WidgetWindow) w.Close();
+            foreach (var w in Application.Current.Windows.Cast<Window>().ToList()) if (w is WidgetWindow) w.Close();
             State.Store.EraseAll();
             Application.Current.Shutdown();
         }));
@@ -677,7 +676,7 @@ public sealed class StudioWindow : Window
             if (answer != MessageBoxResult.OK) return;
             StartWithWindows.Enabled = false;
             DesktopIcons.Show();
-            foreach (var w in Application.Current.Windows.Cast<Window>().ToList()) if (w is Desktop.WidgetWindow) w.Close();
+            foreach (var w in Application.Current.Windows.Cast<Window>().ToList()) if (w is WidgetWindow) w.Close();
             State.Store.EraseAll();
             // If the program folder can't be scheduled for removal, the data is still erased. The
             // user is sent to the open folder to delete it by hand before the app shuts down.
