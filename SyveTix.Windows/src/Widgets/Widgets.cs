@@ -305,7 +305,7 @@ public sealed class NoiseWidget : WidgetBase
             w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt ")); w.Write(16);
             // Format chunk for 16-bit mono PCM at 22050 Hz: byte rate 44100 is 22050 samples × 2
             // bytes, and block align 2 is one 2-byte sample.
-            w.Write((short)1); w.Write((short)1); w.Write(22050); w.Write(44100);
+            w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2);
             w.Write((short)2); w.Write((short)16);
             w.Write(System.Text.Encoding.ASCII.GetBytes("data")); w.Write(n * 2);
             // A fixed seed gives the same samples for a kind on every run.
